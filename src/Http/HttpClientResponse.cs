@@ -1,0 +1,12 @@
+namespace MelveFen.Http
+{
+    /// <summary>
+    /// Only one of SuccessContentObject or FailedReason is set, depending on IsSuccess.
+    /// </summary>
+    public class HttpClientResponse
+    {
+        public bool IsSuccess { get; set; }
+        public object SuccessContentObject { get; set; }
+        public string FailedReason { get; set; }
+    }
+}
