@@ -233,7 +233,7 @@ namespace MelveFen.Controllers
                             oldWalletexsisting.ntessere_associate = oldWalletexsisting.ntessere_associate - 1;
                             oldWalletexsisting.UpdatedOn = DateTime.Now;
 
-                            HttpClientResponse resul_Update_wallet = await _couchRepository.PutWalletAsync(oldWalletexsisting, CenterId);
+                            HttpClientResponse resul_Update_old_wallet = await _couchRepository.PutWalletAsync(oldWalletexsisting, CenterId);
                         }
 
                     }

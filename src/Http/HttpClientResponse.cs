@@ -6,7 +6,7 @@ namespace MelveFen.Http
     public class HttpClientResponse
     {
         public bool IsSuccess { get; set; }
-        public object SuccessContentObject { get; set; }
+        public dynamic SuccessContentObject { get; set; }
         public string FailedReason { get; set; }
     }
 }
