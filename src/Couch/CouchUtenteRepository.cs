@@ -303,7 +303,7 @@ namespace MelveFen.Couch
                 response.IsSuccess = true;
                 response.SuccessContentObject = await result.Content.ReadAsStringAsync();
                 dynamic UtenteTrovato = JsonConvert.DeserializeObject(response.SuccessContentObject);
-                UtenteTrovato.componenti = new List<string>();
+                UtenteTrovato.componenti = new JArray();
                 UtenteTrovato.componenti.Add("primo");
                 
             }
