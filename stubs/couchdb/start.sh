@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 [ -d node_modules/pouchdb-server ] || npm ci --no-audit --no-fund
-mkdir -p run
+rm -rf run && mkdir run
 (cd run && exec ../node_modules/.bin/pouchdb-server -m -n -o 127.0.0.1 -p 5984 > server.log 2>&1) &
 echo $! > run/server.pid
 for _ in $(seq 60); do
