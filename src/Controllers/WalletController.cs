@@ -116,7 +116,7 @@ namespace MelveFen.Controllers
                     Guid myUuid = Guid.NewGuid();
                     byte[] guidBytes = myUuid.ToByteArray();
                     guidBytes = guidBytes.Zip(guidBytes.Reverse(), (b0, b1) => (byte)(b0 ^ b1)).ToArray();
-                    string UidWallet = Convert.ToBase64String(guidBytes).Substring(0, 10);
+                    string UidWallet = Convert.ToBase64String(guidBytes).Replace('/', '_').Replace('+', '-').Substring(0, 10);
 
 
                     Wallet wallet = new Wallet();

@@ -1,0 +1,57 @@
+using Xunit;
+
+namespace MelveFen.Tests;
+
+public class RicaricaTests : IClassFixture<Servizio>
+{
+    private readonly Servizio _s;
+
+    public RicaricaTests(Servizio servizio)
+    {
+        _s = servizio;
+    }
+
+    [Fact]
+    public async Task Ricarica_il_credito_della_tessera_e_scala_la_nuvola()
+    {
+        var uid = await _s.NuovaTessera(credito: 100);
+        var nuvola = (int)(await _s.Documento("centro1_eventi", "RICARICA"))["importo"];
+
+        var risposta = await _s.Chiama(HttpMethod.Post, $"/Ricarica/{uid}/250");
+
+        Assert.True((bool)risposta["outcome"]["success"]);
+        var tessera = await _s.Documento("centro1", uid);
+        Assert.Equal(350, (int)tessera["credito"]);
+        Assert.Equal(250, (int)Assert.Single(tessera["ricariche"].AsArray())["importo"]);
+        Assert.Equal(nuvola - 250, (int)(await _s.Documento("centro1_eventi", "RICARICA"))["importo"]);
+        var ricarica = Assert.Single(await _s.Documenti("centro1_eventi"), doc => (string)doc["uid"] == uid);
+        Assert.Equal(100, (int)ricarica["credito_precedente"]);
+        Assert.Equal(nuvola, (int)ricarica["credito_nuvola_precedente"]);
+    }
+
+    [Fact]
+    public async Task Ricarica_il_wallet_della_tessera_che_ne_ha_uno()
+    {
+        var uid = await _s.NuovaTessera();
+        var walletId = "wallet_" + Guid.NewGuid().ToString("N");
+        await _s.ScriviDocumento("centro1", walletId, new { ntessere_associate = 1, importo = 500 });
+        await _s.Aggiorna("centro1", "clienti", "update-field", uid, "field=walletId&value=" + walletId);
+
+        var risposta = await _s.Chiama(HttpMethod.Post, $"/Ricarica/{uid}/300");
+
+        Assert.True((bool)risposta["outcome"]["success"]);
+        Assert.Equal(800, (int)(await _s.Documento("centro1", walletId))["importo"]);
+        Assert.Equal(0, (int)(await _s.Documento("centro1", uid))["credito"]);
+    }
+
+    [Fact]
+    public async Task Rifiuta_un_importo_negativo()
+    {
+        var uid = await _s.NuovaTessera(credito: 100);
+
+        var risposta = await _s.Chiama(HttpMethod.Post, $"/Ricarica/{uid}/-50");
+
+        Assert.False((bool)risposta["outcome"]["success"]);
+        Assert.Equal(100, (int)(await _s.Documento("centro1", uid))["credito"]);
+    }
+}
