@@ -3,18 +3,22 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using MelveFen.Models.Nexi;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Xunit;
 
 namespace MelveFen.Tests;
 
 public class NexiTests : IClassFixture<Servizio>
 {
-    private const string MacKey = "replace-with-the-merchant-mac-key";
     private readonly HttpClient _client;
+    private readonly Configuration _conf;
 
     public NexiTests(Servizio servizio)
     {
         _client = servizio.CreateClient();
+        _conf = servizio.Services.GetRequiredService<IOptions<Configuration>>().Value;
     }
 
     private static string Sha1(string testo) =>
@@ -35,7 +39,7 @@ public class NexiTests : IClassFixture<Servizio>
         {
             ["codTrans"] = codTrans, ["esito"] = esito, ["importo"] = importo, ["divisa"] = "EUR",
             ["data"] = "20261213", ["orario"] = "120000", ["codAut"] = "A1B2C3",
-            ["mac"] = mac ?? Sha1($"codTrans={codTrans}esito={esito}importo={importo}divisa=EURdata=20261213orario=120000codAut=A1B2C3{MacKey}")
+            ["mac"] = mac ?? Sha1($"codTrans={codTrans}esito={esito}importo={importo}divisa=EURdata=20261213orario=120000codAut=A1B2C3{_conf.MacKey}")
         };
         return _client.PostAsync("/payments/nexi/notify", new FormUrlEncodedContent(campi));
     }
@@ -47,7 +51,7 @@ public class NexiTests : IClassFixture<Servizio>
         var codTrans = (string)avvio["codTrans"];
 
         Assert.Matches("^[A-Za-z0-9]{1,30}$", codTrans);
-        Assert.Equal($"http://127.0.0.1:5000/payments/nexi/start-page?codTrans={codTrans}", (string)avvio["checkoutUrl"]);
+        Assert.Equal($"{_conf.PublicBaseUrl}/payments/nexi/start-page?codTrans={codTrans}", (string)avvio["checkoutUrl"]);
         var stato = await Stato(codTrans);
         Assert.False((bool)stato["paid"]);
         Assert.Equal("PENDING", (string)stato["statusMessage"]);
@@ -63,9 +67,9 @@ public class NexiTests : IClassFixture<Servizio>
         Assert.Contains($"name=\"codTrans\" value=\"{codTrans}\"", html);
         Assert.Contains("name=\"importo\" value=\"1250\"", html);
         Assert.Contains("name=\"divisa\" value=\"EUR\"", html);
-        Assert.Contains("name=\"alias\" value=\"replace-with-the-merchant-alias\"", html);
-        Assert.Contains("name=\"urlpost\" value=\"http://127.0.0.1:5000/payments/nexi/notify\"", html);
-        Assert.Contains($"name=\"mac\" value=\"{Sha1($"codTrans={codTrans}divisa=EURimporto=1250{MacKey}")}\"", html);
+        Assert.Contains($"name=\"alias\" value=\"{_conf.Alias}\"", html);
+        Assert.Contains($"name=\"urlpost\" value=\"{_conf.PublicBaseUrl}/payments/nexi/notify\"", html);
+        Assert.Contains($"name=\"mac\" value=\"{Sha1($"codTrans={codTrans}divisa=EURimporto=1250{_conf.MacKey}")}\"", html);
         Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync("/payments/nexi/start-page?codTrans=sconosciuto")).StatusCode);
     }
 

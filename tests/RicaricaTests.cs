@@ -33,8 +33,7 @@ public class RicaricaTests : IClassFixture<Servizio>
     public async Task Ricarica_il_wallet_della_tessera_che_ne_ha_uno()
     {
         var uid = await _s.NuovaTessera();
-        var walletId = "wallet_" + Guid.NewGuid().ToString("N");
-        await _s.ScriviDocumento("centro1", walletId, new { ntessere_associate = 1, importo = 500 });
+        var walletId = await _s.NuovoWallet(importo: 500);
         await _s.Aggiorna("centro1", "clienti", "update-field", uid, "field=walletId&value=" + walletId);
 
         var risposta = await _s.Chiama(HttpMethod.Post, $"/Ricarica/{uid}/300");

@@ -56,6 +56,13 @@ public sealed class Servizio : WebApplicationFactory<Program>
         return uid;
     }
 
+    public async Task<string> NuovoWallet(int importo)
+    {
+        var walletId = "wallet_" + Guid.NewGuid().ToString("N");
+        await ScriviDocumento("centro1", walletId, new { ntessere_associate = 1, importo });
+        return walletId;
+    }
+
     private HttpClient ClienteAutenticato()
     {
         var client = CreateClient();

@@ -11,13 +11,6 @@ public class WalletTests : IClassFixture<Servizio>
         _s = servizio;
     }
 
-    private async Task<string> NuovoWallet(int importo)
-    {
-        var walletId = "wallet_" + Guid.NewGuid().ToString("N");
-        await _s.ScriviDocumento("centro1", walletId, new { ntessere_associate = 1, importo });
-        return walletId;
-    }
-
     [Fact]
     public async Task Genera_un_wallet_con_il_credito_della_tessera_una_volta_sola()
     {
@@ -39,7 +32,7 @@ public class WalletTests : IClassFixture<Servizio>
     [Fact]
     public async Task Legge_e_ricarica_un_wallet()
     {
-        var walletId = await NuovoWallet(importo: 100);
+        var walletId = await _s.NuovoWallet(importo: 100);
         var id = walletId["wallet_".Length..];
 
         Assert.Equal("100", (string)(await _s.Chiama(HttpMethod.Get, $"/Wallet/{id}/centro1"))["data"]["Importo"]);
@@ -53,7 +46,7 @@ public class WalletTests : IClassFixture<Servizio>
     [Fact]
     public async Task Associa_una_tessera_a_un_wallet_esistente()
     {
-        var walletId = await NuovoWallet(importo: 100);
+        var walletId = await _s.NuovoWallet(importo: 100);
         var uid = await _s.NuovaTessera(credito: 50);
 
         var risposta = await _s.Chiama(HttpMethod.Put, $"/AssociaUIDWallet/{uid}/centro1/{walletId}");
