@@ -24,18 +24,17 @@ public sealed class Servizio : WebApplicationFactory<Program>
 
     public HttpClient Couch => _couch ??= ClienteCouch();
 
-    public async Task<JsonNode> Chiama(HttpMethod method, string url, object body = null)
+    public async Task<JsonNode> Chiama(HttpMethod method, string url)
     {
-        var request = new HttpRequestMessage(method, url) { Content = body == null ? null : JsonContent.Create(body) };
-        var response = await Api.SendAsync(request);
+        var response = await Api.SendAsync(new HttpRequestMessage(method, url));
         return JsonNode.Parse(await response.Content.ReadAsStringAsync());
     }
 
     public async Task<JsonNode> Documento(string db, string id) =>
         JsonNode.Parse(await Couch.GetStringAsync(db + "/" + id));
 
-    public async Task<JsonArray> Documenti(string db) =>
-        new JsonArray((await Documento(db, "_all_docs?include_docs=true"))["rows"].AsArray().Select(row => row["doc"].DeepClone()).ToArray());
+    public async Task<IEnumerable<JsonNode>> Documenti(string db) =>
+        (await Documento(db, "_all_docs?include_docs=true"))["rows"].AsArray().Select(row => row["doc"]);
 
     public async Task ScriviDocumento(string db, string id, object doc) =>
         (await Couch.PutAsJsonAsync(db + "/" + id, doc)).EnsureSuccessStatusCode();
