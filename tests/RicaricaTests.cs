@@ -44,6 +44,19 @@ public class RicaricaTests : IClassFixture<Servizio>
     }
 
     [Fact]
+    public async Task Non_scala_la_nuvola_se_il_wallet_della_tessera_manca()
+    {
+        var uid = await _s.NuovaTessera();
+        await _s.Aggiorna("centro1", "clienti", "update-field", uid, "field=walletId&value=wallet_" + Guid.NewGuid().ToString("N"));
+        var nuvola = (int)(await _s.Documento("centro1_eventi", "RICARICA"))["importo"];
+
+        var risposta = await _s.Chiama(HttpMethod.Post, $"/Ricarica/{uid}/300");
+
+        Assert.False((bool)risposta["outcome"]["success"]);
+        Assert.Equal(nuvola, (int)(await _s.Documento("centro1_eventi", "RICARICA"))["importo"]);
+    }
+
+    [Fact]
     public async Task Rifiuta_un_importo_negativo()
     {
         var uid = await _s.NuovaTessera(credito: 100);

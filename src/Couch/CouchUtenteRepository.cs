@@ -349,16 +349,16 @@ namespace MelveFen.Couch
 
             //globale update email and pw
             var responseMessage = await dbClient.PostAsync(_couchDbNameGlobal + "/_design/clienti/_update/update-field/" + UT._id + "?field=email&value=" + Uri.EscapeDataString(UT.email ?? ""), httpContent).ConfigureAwait(true);
-            responseMessage = await dbClient.PostAsync(_couchDbNameGlobal + "/_design/clienti/_update/update-field/" + UT._id + "?field=password&value=" + Uri.EscapeDataString(UT.password ?? ""), httpContent).ConfigureAwait(true);
+            if (responseMessage.IsSuccessStatusCode) responseMessage = await dbClient.PostAsync(_couchDbNameGlobal + "/_design/clienti/_update/update-field/" + UT._id + "?field=password&value=" + Uri.EscapeDataString(UT.password ?? ""), httpContent).ConfigureAwait(true);
 
             //centro update rest
             _couchDbName = await GetIdCenter(UT._id);
 
 
-            responseMessage = await dbClient.PostAsync(_couchDbName + "/_design/clienti/_update/update-field/" + UT._id + "?field=nome&value=" + Uri.EscapeDataString(UT.nome ?? ""), httpContent).ConfigureAwait(true);
-            responseMessage = await dbClient.PostAsync(_couchDbName + "/_design/clienti/_update/update-field/" + UT._id + "?field=cognome&value=" + Uri.EscapeDataString(UT.cognome ?? ""), httpContent).ConfigureAwait(true);
-            responseMessage = await dbClient.PostAsync(_couchDbName + "/_design/clienti/_update/update-field/" + UT._id + "?field=cf&value=" + Uri.EscapeDataString(UT.cf ?? ""), httpContent).ConfigureAwait(true);
-            responseMessage = await dbClient.PostAsync(_couchDbName + "/_design/clienti/_update/update-field/" + UT._id + "?field=EnrolledOn&value=" + UT.EnrolledOn.ToString(), httpContent).ConfigureAwait(true);
+            if (responseMessage.IsSuccessStatusCode) responseMessage = await dbClient.PostAsync(_couchDbName + "/_design/clienti/_update/update-field/" + UT._id + "?field=nome&value=" + Uri.EscapeDataString(UT.nome ?? ""), httpContent).ConfigureAwait(true);
+            if (responseMessage.IsSuccessStatusCode) responseMessage = await dbClient.PostAsync(_couchDbName + "/_design/clienti/_update/update-field/" + UT._id + "?field=cognome&value=" + Uri.EscapeDataString(UT.cognome ?? ""), httpContent).ConfigureAwait(true);
+            if (responseMessage.IsSuccessStatusCode) responseMessage = await dbClient.PostAsync(_couchDbName + "/_design/clienti/_update/update-field/" + UT._id + "?field=cf&value=" + Uri.EscapeDataString(UT.cf ?? ""), httpContent).ConfigureAwait(true);
+            if (responseMessage.IsSuccessStatusCode) responseMessage = await dbClient.PostAsync(_couchDbName + "/_design/clienti/_update/update-field/" + UT._id + "?field=EnrolledOn&value=" + UT.EnrolledOn.ToString(), httpContent).ConfigureAwait(true);
 
 
             if (responseMessage.IsSuccessStatusCode)
@@ -417,12 +417,24 @@ namespace MelveFen.Couch
                 if (UtenteTrovato.walletId == "" || UtenteTrovato.walletId == null)
                 {
                     var responseMessage = await dbClient.PostAsync(_couchDbName + "/_design/clienti/_update/ricarica/" + UID + "?value=" + Amount.ToString(), httpContent).ConfigureAwait(true);
+                    if (responseMessage.IsSuccessStatusCode == false)
+                    {
+                        response.IsSuccess = false;
+                        response.FailedReason = responseMessage.ReasonPhrase;
+                        return response;
+                    }
 
                     responseMessage = await dbClient.PostAsync(_couchDbName + "/_design/clienti/_update/update-field/" + UID + "?field=UpdatedOn&value=" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"), httpContent).ConfigureAwait(true);
                 }
                 else
                 {
                     var responseMessage = await dbClient.PostAsync(_couchDbName + "/_design/wallet/_update/incrementa-wallet/" + UtenteTrovato.walletId + "?value=" + Amount.ToString(), httpContent).ConfigureAwait(true);
+                    if (responseMessage.IsSuccessStatusCode == false)
+                    {
+                        response.IsSuccess = false;
+                        response.FailedReason = responseMessage.ReasonPhrase;
+                        return response;
+                    }
 
                     responseMessage = await dbClient.PostAsync(_couchDbName + "/_design/clienti/_update/update-field/" + UtenteTrovato.walletId + "?field=UpdatedOn&value=" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"), httpContent).ConfigureAwait(true);
                 }
@@ -482,6 +494,10 @@ namespace MelveFen.Couch
                     WT.UpdatedOn = DateTime.Now;
 
                     response = await (PostWalletAsync(WT, id_center));
+                    if (response.IsSuccess == false)
+                    {
+                        return response;
+                    }
                     UtenteMaster.walletId = WT.Id;
 
                     var resultUpdate3 = await dbClient.PostAsync(_couchDbName + "/_design/clienti/_update/update-field/" + UID_Master + "?field=walletId&value=" + UtenteMaster.walletId, httpContent).ConfigureAwait(true);
