@@ -44,6 +44,19 @@ public class RicaricaTests : IClassFixture<Servizio>
     }
 
     [Fact]
+    public async Task Ricariche_insieme_scalano_dalla_nuvola_quanto_danno_alle_tessere()
+    {
+        var tessere = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => _s.NuovaTessera()));
+        var nuvola = (int)(await _s.Documento("centro1_eventi", "RICARICA"))["importo"];
+
+        var risposte = await Task.WhenAll(tessere.Select(uid => _s.Chiama(HttpMethod.Post, $"/Ricarica/{uid}/100")));
+
+        var crediti = (await Task.WhenAll(tessere.Select(uid => _s.Documento("centro1", uid)))).Sum(doc => (int)doc["credito"]);
+        Assert.Equal(100 * risposte.Count(r => (bool)r["outcome"]["success"]), crediti);
+        Assert.Equal(nuvola - crediti, (int)(await _s.Documento("centro1_eventi", "RICARICA"))["importo"]);
+    }
+
+    [Fact]
     public async Task Non_scala_la_nuvola_se_il_wallet_della_tessera_manca()
     {
         var uid = await _s.NuovaTessera();

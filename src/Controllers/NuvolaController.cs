@@ -153,8 +153,8 @@ namespace MelveFen.Controllers
                 newr_ric.credito_nuvola_precedente = Importo_pre;
                 CnL = await _couchRepository.PostRicaricaNuvolaAsync(CenterId, newr_ric);
 
-                // AGGIORNAMENTO NUVOLA
-                CnL = await _couchRepository.PutNuvolaAsync(CenterId, exsistingNuvola);
+                // AGGIORNAMENTO NUVOLA, solo se il documento di ricarica è stato salvato
+                if (CnL.IsSuccess) CnL = await _couchRepository.PutNuvolaAsync(CenterId, exsistingNuvola);
 
                 if (CnL.IsSuccess)
                 {

@@ -404,7 +404,7 @@ namespace MelveFen.Controllers
                         HttpClientResponse result_ricarica = await _couchEventiRepository.PostRicaricaByNomeCentroAsync(user_exsisting.impianto, ric);
                         cloud_detail.importo -= Amount;
 
-                        HttpClientResponse result_update_nuvola = await _couchEventiRepository.PutNuvolaByNomeCentroAsync(user_exsisting.impianto, cloud_detail);
+                        HttpClientResponse result_update_nuvola = result_ricarica.IsSuccess ? await _couchEventiRepository.PutNuvolaByNomeCentroAsync(user_exsisting.impianto, cloud_detail) : result_ricarica;
                         if (result_update_nuvola.IsSuccess)
                         {
                             RIS.outcome.success = true;
@@ -414,6 +414,8 @@ namespace MelveFen.Controllers
                         }
                         else
                         {
+                            // the cloud was not charged: take back the credit just added
+                            await _couchRepository.AddCreditoAsync(Uid, -Amount);
                             RIS.outcome.success = false;
                             RIS.outcome.message = "Update Walet failed";
                             RIS.outcome.description = "Update Wallet failed";
