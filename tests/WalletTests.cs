@@ -87,4 +87,21 @@ public class WalletTests : IClassFixture<Servizio>
         Assert.Equal(1, (int)(await _s.Documento("centro1", "wallet_" + primo))["ntessere_associate"]);
         Assert.Equal("wallet_" + secondo, (string)(await _s.Documento("centro1", b))["walletId"]);
     }
+
+    [Theory]
+    [InlineData("/Utente/{0}/{1}/centro1")]
+    [InlineData("/UtenteGlobale/{0}/{1}/centro1")]
+    [InlineData("/UtenteCard/{0}/{1}")]
+    public async Task Una_tessera_spostata_in_piu_wallet_insieme_non_raddoppia_il_credito(string url)
+    {
+        var uid = await _s.NuovaTessera(credito: 500);
+        var esistente = await _s.NuovoWallet(importo: 100);
+        var wallets = new[] { "wallet_" + Guid.NewGuid().ToString("N"), "wallet_" + Guid.NewGuid().ToString("N"), esistente };
+
+        await Task.WhenAll(wallets.Select(w => _s.Chiama(HttpMethod.Get, string.Format(url, uid, w["wallet_".Length..]))));
+
+        var docs = (await _s.Documenti("centro1")).Where(doc => wallets.Contains((string)doc["_id"])).ToList();
+        Assert.Equal(600, docs.Sum(doc => (int)doc["importo"]) + (int)(await _s.Documento("centro1", uid))["credito"]);
+        Assert.Equal(2, docs.Sum(doc => (int)doc["ntessere_associate"]));
+    }
 }

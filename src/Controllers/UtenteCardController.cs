@@ -150,27 +150,26 @@ namespace MelveFen.Controllers
                 var resultW = await _couchRepository.PostWalletAsync(wallet, CenterId);
                 if (resultW.IsSuccess) //Wallet created 
                 {
-                    //Aggiorna vecchio wallet
-                    if (UT.walletId != "")
-                    {
-                        var Oldwallet = await _couchRepository.GetWalletAsync(UT.walletId, CenterId);
-                        if (Oldwallet.IsSuccess)
-                        {
-
-                            WalletUpdate oldWallet = JsonConvert.DeserializeObject<WalletUpdate>(Oldwallet.SuccessContentObject);
-                            oldWallet.ntessere_associate = oldWallet.ntessere_associate - 1;
-                            oldWallet.UpdatedOn = DateTime.Now;
-                            var old = await _couchRepository.PutWalletAsync(oldWallet, CenterId);
-
-                        }
-                    }
-
-
+                    string oldWalletId = UT.walletId;
                     UT.credito = 0;//Dopo il trasferimento svuota risorce dalla carta
                     UT.walletId = "wallet_" + walletID;
                     var respUtente = await _couchRepository.PutUtenteAsync(UT, CenterId);
                     if (respUtente.IsSuccess)
                     {
+                        //Aggiorna vecchio wallet, ora che la card lo ha lasciato
+                        if (oldWalletId != "")
+                        {
+                            var Oldwallet = await _couchRepository.GetWalletAsync(oldWalletId, CenterId);
+                            if (Oldwallet.IsSuccess)
+                            {
+
+                                WalletUpdate oldWallet = JsonConvert.DeserializeObject<WalletUpdate>(Oldwallet.SuccessContentObject);
+                                oldWallet.ntessere_associate = oldWallet.ntessere_associate - 1;
+                                oldWallet.UpdatedOn = DateTime.Now;
+                                var old = await _couchRepository.PutWalletAsync(oldWallet, CenterId);
+
+                            }
+                        }
 
 
 
@@ -188,6 +187,8 @@ namespace MelveFen.Controllers
 
                     }
 
+                    //La card tiene il suo credito: il nuovo wallet non deve tenerlo anche lui
+                    await _couchRepository.DeleteUtenteAsync(wallet.Id, JsonConvert.DeserializeObject<SavedResult>(resultW.SuccessContentObject).Rev, CenterId);
                     RIS.outcome.success = false;
                     RIS.outcome.message = "Update Utente failed";
                     RIS.outcome.description = "Update Utente failed";
@@ -208,33 +209,32 @@ namespace MelveFen.Controllers
                 if ("wallet_" + walletID != UT.walletId)
                 {
 
-                    if (UT.walletId != "")
-                    {
-                        var Oldwallet = await _couchRepository.GetUtenteAsync(UT.walletId, CenterId);
-                        if (Oldwallet.IsSuccess)
-                        {
-
-                            WalletUpdate oldWallet = JsonConvert.DeserializeObject<WalletUpdate>(Oldwallet.SuccessContentObject);
-                            oldWallet.ntessere_associate = oldWallet.ntessere_associate - 1;
-                            oldWallet.UpdatedOn = DateTime.Now;
-                            var old = await _couchRepository.PutWalletAsync(oldWallet, CenterId);
-
-                        }
-                    }
-
-
                     exsistingWallet.ntessere_associate += 1;
                     exsistingWallet.importo = exsistingWallet.importo + UT.credito;
                     exsistingWallet.UpdatedOn = DateTime.Now;
                     var result = await _couchRepository.PutWalletAsync(exsistingWallet, CenterId);
                     if (result.IsSuccess) //Wallet updated 
                     {
+                        string oldWalletId = UT.walletId;
                         UT.credito = 0;//Dopo il trasferimento svuota risorce dalla carta
                         UT.walletId = "wallet_" + walletID;
                         var respUtente = await _couchRepository.PutUtenteAsync(UT, CenterId);
                         if (respUtente.IsSuccess)
                         {
+                            //Aggiorna vecchio wallet, ora che la card lo ha lasciato
+                            if (oldWalletId != "")
+                            {
+                                var Oldwallet = await _couchRepository.GetUtenteAsync(oldWalletId, CenterId);
+                                if (Oldwallet.IsSuccess)
+                                {
 
+                                    WalletUpdate oldWallet = JsonConvert.DeserializeObject<WalletUpdate>(Oldwallet.SuccessContentObject);
+                                    oldWallet.ntessere_associate = oldWallet.ntessere_associate - 1;
+                                    oldWallet.UpdatedOn = DateTime.Now;
+                                    var old = await _couchRepository.PutWalletAsync(oldWallet, CenterId);
+
+                                }
+                            }
 
 
                             RIS.outcome.success = true;
@@ -249,6 +249,10 @@ namespace MelveFen.Controllers
 
                         }
 
+                        //La card tiene il suo credito: il wallet torna com'era
+                        var walletPrima = JsonConvert.DeserializeObject<WalletUpdate>(fetchWallet.SuccessContentObject);
+                        walletPrima.Rev = JsonConvert.DeserializeObject<SavedResult>(result.SuccessContentObject).Rev;
+                        await _couchRepository.PutWalletAsync(walletPrima, CenterId);
                         RIS.outcome.success = false;
                         RIS.outcome.message = "Update Utente failed";
                         RIS.outcome.description = "Update Utente failed";

@@ -173,28 +173,29 @@ namespace MelveFen.Controllers
                 else
                 {
 
-                    // Update old Wallet --
-                    if (UT.walletId != "")
-                    {
-                        HttpClientResponse OldWallet = await _couchRepository.GetWalletAsync(UT.walletId, CenterId);
-                        if (OldWallet.IsSuccess)
-                        {
-                            WalletUpdate oldWalletexsisting = JsonConvert.DeserializeObject<WalletUpdate>(OldWallet.SuccessContentObject);
-                            oldWalletexsisting.ntessere_associate = oldWalletexsisting.ntessere_associate - 1;
-                            oldWalletexsisting.UpdatedOn = DateTime.Now;
-
-                            HttpClientResponse resul_Update_wallet = await _couchRepository.PutWalletAsync(oldWalletexsisting, CenterId);
-                        }
-
-                    }
-                    // End Update old wallet //
-
+                    string oldWalletId = UT.walletId;
                     UT.credito = 0;
                     UT.walletId = "wallet_" + walletID;
 
                     HttpClientResponse resul_update_utente = await _couchRepository.PutUtenteAsync(UT, CenterId);
                     if (resul_update_utente.IsSuccess)
                     {
+                        // Update old Wallet, once the card has left it --
+                        if (oldWalletId != "")
+                        {
+                            HttpClientResponse OldWallet = await _couchRepository.GetWalletAsync(oldWalletId, CenterId);
+                            if (OldWallet.IsSuccess)
+                            {
+                                WalletUpdate oldWalletexsisting = JsonConvert.DeserializeObject<WalletUpdate>(OldWallet.SuccessContentObject);
+                                oldWalletexsisting.ntessere_associate = oldWalletexsisting.ntessere_associate - 1;
+                                oldWalletexsisting.UpdatedOn = DateTime.Now;
+
+                                HttpClientResponse resul_Update_wallet = await _couchRepository.PutWalletAsync(oldWalletexsisting, CenterId);
+                            }
+
+                        }
+                        // End Update old wallet //
+
                         RIS.outcome.success = true;
                         RIS.outcome.message = "Wallet Update successfully";
                         RIS.outcome.description = "Wallet Update successfully ";
@@ -208,6 +209,8 @@ namespace MelveFen.Controllers
                     }
                     else
                     {
+                        // The card keeps its credit, so the new wallet must not hold it too
+                        await _couchRepository.DeleteUtenteAsync(w.Id, JsonConvert.DeserializeObject<SavedResult>(resul_create_wallet.SuccessContentObject).Rev, CenterId);
                         RIS.outcome.success = false;
                         RIS.outcome.message = "Update Utente failed";
                         RIS.outcome.description = "Update Utente failed";
@@ -223,23 +226,6 @@ namespace MelveFen.Controllers
                 // Controllo se si sta riassociando al proprio wallet //
                 if ("wallet_" + walletID != UT.walletId)
                 {
-                    // Update old Wallet --
-                    if (UT.walletId != "")
-                    {
-                        HttpClientResponse OldWallet = await _couchRepository.GetUtenteAsync(UT.walletId, CenterId);
-                        if (OldWallet.IsSuccess)
-                        {
-                            WalletUpdate oldWalletexsisting = JsonConvert.DeserializeObject<WalletUpdate>(OldWallet.SuccessContentObject);
-                            oldWalletexsisting.ntessere_associate = oldWalletexsisting.ntessere_associate - 1;
-                            oldWalletexsisting.UpdatedOn = DateTime.Now;
-
-                            HttpClientResponse resul_Update_old_wallet = await _couchRepository.PutWalletAsync(oldWalletexsisting, CenterId);
-                        }
-
-                    }
-                    // End Update old wallet //
-
-
                     // Update New wallet
 
                     exsistingWallet.ntessere_associate = exsistingWallet.ntessere_associate + 1;
@@ -249,12 +235,29 @@ namespace MelveFen.Controllers
                     HttpClientResponse resul_Update_wallet = await _couchRepository.PutWalletAsync(exsistingWallet, CenterId);
                     if (resul_Update_wallet.IsSuccess)
                     {
+                        string oldWalletId = UT.walletId;
                         UT.credito = 0;
                         UT.walletId = "wallet_" + walletID;
 
                         HttpClientResponse resul_update_utente = await _couchRepository.PutUtenteAsync(UT, CenterId);
                         if (resul_update_utente.IsSuccess)
                         {
+                            // Update old Wallet, once the card has left it --
+                            if (oldWalletId != "")
+                            {
+                                HttpClientResponse OldWallet = await _couchRepository.GetUtenteAsync(oldWalletId, CenterId);
+                                if (OldWallet.IsSuccess)
+                                {
+                                    WalletUpdate oldWalletexsisting = JsonConvert.DeserializeObject<WalletUpdate>(OldWallet.SuccessContentObject);
+                                    oldWalletexsisting.ntessere_associate = oldWalletexsisting.ntessere_associate - 1;
+                                    oldWalletexsisting.UpdatedOn = DateTime.Now;
+
+                                    HttpClientResponse resul_Update_old_wallet = await _couchRepository.PutWalletAsync(oldWalletexsisting, CenterId);
+                                }
+
+                            }
+                            // End Update old wallet //
+
                             RIS.outcome.success = true;
                             RIS.outcome.message = "Wallet Update successfully";
                             RIS.outcome.description = "Wallet Update successfully ";
@@ -266,6 +269,10 @@ namespace MelveFen.Controllers
                         }
                         else
                         {
+                            // The card keeps its credit: the wallet goes back as it was read
+                            WalletUpdate walletPrima = JsonConvert.DeserializeObject<WalletUpdate>(result.SuccessContentObject);
+                            walletPrima.Rev = JsonConvert.DeserializeObject<SavedResult>(resul_Update_wallet.SuccessContentObject).Rev;
+                            await _couchRepository.PutWalletAsync(walletPrima, CenterId);
                             RIS.outcome.success = false;
                             RIS.outcome.message = "Update Utente failed";
                             RIS.outcome.description = "Update Utente failed";

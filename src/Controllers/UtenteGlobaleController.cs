@@ -193,22 +193,8 @@ namespace MelveFen.Controllers
                     return new OkObjectResult(RIS);
                 }
 
-                //handling of the former Wallet
-                if (UT.walletId != "")
-                {
-                    //update previous wallet
-                    var prvw = await _couchRepository.GetWalletAsync(UT.walletId, CenterId);
-
-                    if (prvw.IsSuccess)
-                    {
-                        var prvwl = JsonConvert.DeserializeObject<WalletUpdate>(prvw.SuccessContentObject);
-                        prvwl.ntessere_associate--;
-                        prvwl.UpdatedOn = DateTime.Now;
-                        var respone_old_wallet_update = await _couchRepository.PutWalletAsync(prvwl, CenterId);
-                    }
-                }
-
                 // update UT
+                string prvwId = UT.walletId;
                 UT.credito = 0;
                 UT.walletId = "wallet_" + walletID;
 
@@ -216,6 +202,21 @@ namespace MelveFen.Controllers
 
                 if (responsePut.IsSuccess)
                 {
+                    //handling of the former Wallet, once the card has left it
+                    if (prvwId != "")
+                    {
+                        //update previous wallet
+                        var prvw = await _couchRepository.GetWalletAsync(prvwId, CenterId);
+
+                        if (prvw.IsSuccess)
+                        {
+                            var prvwl = JsonConvert.DeserializeObject<WalletUpdate>(prvw.SuccessContentObject);
+                            prvwl.ntessere_associate--;
+                            prvwl.UpdatedOn = DateTime.Now;
+                            var respone_old_wallet_update = await _couchRepository.PutWalletAsync(prvwl, CenterId);
+                        }
+                    }
+
                     RIS.outcome.success = true;
                     RIS.outcome.message = "Wallet Update successfully";
                     RIS.outcome.description = "Wallet Update successfully ";
@@ -228,6 +229,8 @@ namespace MelveFen.Controllers
                 }
                 else
                 {
+                    //the card keeps its credit, so the new wallet must not hold it too
+                    await _couchRepository.DeleteUtenteAsync(w.Id, JsonConvert.DeserializeObject<SavedResult>(responsePost.SuccessContentObject).Rev, CenterId);
                     RIS.outcome.success = false;
                     RIS.outcome.message = "Update Utente failed";
                     RIS.outcome.description = "Update Utente failed";
@@ -238,21 +241,6 @@ namespace MelveFen.Controllers
             {
                 if (("wallet_" + walletID) != UT.walletId) //diverso account già associato
                 {
-                    //handling of the former Wallet
-                    if (UT.walletId != "")
-                    {
-                        //update previous wallet
-                        var prvw = await _couchRepository.GetUtenteAsync(UT.walletId, CenterId);
-
-                        if (prvw.IsSuccess)
-                        {
-                            var prvwl = JsonConvert.DeserializeObject<WalletUpdate>(prvw.SuccessContentObject);
-                            prvwl.ntessere_associate--;
-                            prvwl.UpdatedOn = DateTime.Now;
-                            var respone_old_wallet_update = await _couchRepository.PutWalletAsync(prvwl, CenterId);
-                        }
-                    }
-
                     //update actual wallet
                     exsistingWallet.ntessere_associate += 1;
                     exsistingWallet.importo = exsistingWallet.importo + UT.credito;
@@ -261,6 +249,7 @@ namespace MelveFen.Controllers
 
                     if (responseUpdate.IsSuccess) //aggiornato wallet
                     {
+                        string prvwId = UT.walletId;
                         UT.credito = 0;
                         UT.walletId = "wallet_" + walletID;
 
@@ -268,6 +257,20 @@ namespace MelveFen.Controllers
 
                         if (responsePut.IsSuccess)
                         {
+                            //handling of the former Wallet, once the card has left it
+                            if (prvwId != "")
+                            {
+                                //update previous wallet
+                                var prvw = await _couchRepository.GetUtenteAsync(prvwId, CenterId);
+
+                                if (prvw.IsSuccess)
+                                {
+                                    var prvwl = JsonConvert.DeserializeObject<WalletUpdate>(prvw.SuccessContentObject);
+                                    prvwl.ntessere_associate--;
+                                    prvwl.UpdatedOn = DateTime.Now;
+                                    var respone_old_wallet_update = await _couchRepository.PutWalletAsync(prvwl, CenterId);
+                                }
+                            }
                             RIS.outcome.success = true;
                             RIS.outcome.message = "Wallet Update successfully";
                             RIS.outcome.description = "Wallet Update successfully ";
@@ -278,6 +281,10 @@ namespace MelveFen.Controllers
                         }
                         else
                         {
+                            //the card keeps its credit: the wallet goes back as it was read
+                            var prima = JsonConvert.DeserializeObject<WalletUpdate>(resultBalance.SuccessContentObject);
+                            prima.Rev = JsonConvert.DeserializeObject<SavedResult>(responseUpdate.SuccessContentObject).Rev;
+                            await _couchRepository.PutWalletAsync(prima, CenterId);
                             RIS.outcome.success = false;
                             RIS.outcome.message = "Update Utente failed";
                             RIS.outcome.description = "Update Utente failed";
