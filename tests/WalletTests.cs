@@ -49,7 +49,7 @@ public class WalletTests : IClassFixture<Servizio>
         var walletId = await _s.NuovoWallet(importo: 100);
         var uid = await _s.NuovaTessera(credito: 50);
 
-        var risposta = await _s.Chiama(HttpMethod.Put, $"/AssociaUIDWallet/{uid}/centro1/{walletId}");
+        var risposta = await _s.Chiama(HttpMethod.Put, $"/AssociaUIDWallet/{uid}/centro1/{walletId["wallet_".Length..]}");
 
         Assert.True((bool)risposta["outcome"]["success"]);
         var wallet = await _s.Documento("centro1", walletId);
@@ -58,6 +58,19 @@ public class WalletTests : IClassFixture<Servizio>
         var tessera = await _s.Documento("centro1", uid);
         Assert.Equal(walletId, (string)tessera["walletId"]);
         Assert.Equal(0, (int)tessera["credito"]);
+    }
+
+    [Fact]
+    public async Task Tessere_associate_insieme_allo_stesso_wallet_non_perdono_credito()
+    {
+        var walletId = await _s.NuovoWallet(importo: 100);
+        var tessere = await Task.WhenAll(Enumerable.Range(0, 3).Select(_ => _s.NuovaTessera(credito: 50)));
+
+        await Task.WhenAll(tessere.Select(uid => _s.Chiama(HttpMethod.Put, $"/AssociaUIDWallet/{uid}/centro1/{walletId["wallet_".Length..]}")));
+
+        var docs = (await _s.Documenti("centro1")).Where(doc => tessere.Contains((string)doc["_id"]) || (string)doc["_id"] == walletId).ToList();
+        Assert.Equal(250, docs.Sum(doc => (int?)doc["importo"] ?? (int)doc["credito"]));
+        Assert.Equal(1 + docs.Count(doc => (string)doc["walletId"] == walletId), (int)docs.Single(doc => (string)doc["_id"] == walletId)["ntessere_associate"]);
     }
 
     [Theory]

@@ -128,7 +128,7 @@ namespace MelveFen.Controllers
                     var CreateWall = await _couchRepository.PostWalletAsync(wallet, CenterId);
                     exsistingUtente.walletId = "wallet_" + UidWallet;
                     exsistingUtente.credito = 0;
-                    var Update = await _couchRepository.PutUtenteAsync(exsistingUtente, CenterId);
+                    var Update = CreateWall.IsSuccess ? await _couchRepository.PutUtenteAsync(exsistingUtente, CenterId) : CreateWall;
 
 
 
@@ -176,7 +176,7 @@ namespace MelveFen.Controllers
             {
 
                 DocUtente exsistingUtente = JsonConvert.DeserializeObject<DocUtente>(user.SuccessContentObject);
-                var wallet = await _couchRepository.GetWalletAsync(WalletId, CenterId);
+                var wallet = await _couchRepository.GetWalletAsync("wallet_" + WalletId, CenterId);
                 if (wallet.IsSuccess)
                 {
                     Wallet exsistingWallet = JsonConvert.DeserializeObject<Wallet>(wallet.SuccessContentObject);
@@ -188,7 +188,7 @@ namespace MelveFen.Controllers
                     var ModWall = await _couchRepository.PostWalletAsync(exsistingWallet, CenterId);
                     exsistingUtente.walletId = exsistingWallet.Id;
                     exsistingUtente.credito = 0;
-                    var Update = await _couchRepository.PutUtenteAsync(exsistingUtente, CenterId);
+                    var Update = ModWall.IsSuccess ? await _couchRepository.PutUtenteAsync(exsistingUtente, CenterId) : ModWall;
                     if (Update.IsSuccess)
                     {
                         RIS.outcome.success = true;
