@@ -132,8 +132,8 @@ namespace MelveFen.Controllers
             {
 
                 RIS.outcome.success = false;
-                RIS.outcome.message = "{UID} non presente nel DB";
-                RIS.outcome.description = "{UID} non presente nel DB";
+                RIS.outcome.message = $"{UID} non presente nel DB";
+                RIS.outcome.description = $"{UID} non presente nel DB";
                 return new OkObjectResult(RIS);
 
 

@@ -56,13 +56,14 @@ namespace MelveFen.Controllers
 
             UInt64 UID = Convert.ToUInt64(UID_TESSERA);
             string HEXUID = UID.ToString("X8");
+            HEXUID = HEXUID.PadLeft(HEXUID.Length + HEXUID.Length % 2, '0');
             System.Text.StringBuilder sbUID = new System.Text.StringBuilder();
             for (int i = HEXUID.Length - 2; i >= 0; i = i - 2)
             {
                 string SUB = HEXUID.Substring(i, 2);
                 sbUID.Append(SUB);
             }
-            uint UID_GIRATO = Convert.ToUInt32(sbUID.ToString(), 16);
+            UInt64 UID_GIRATO = Convert.ToUInt64(sbUID.ToString(), 16);
 
             return UID_GIRATO.ToString("0000000000");
         }
@@ -145,8 +146,8 @@ namespace MelveFen.Controllers
             if (Newuser.IsSuccess == false )
             {
                 RIS.outcome.success = false;
-                RIS.outcome.message = "{UID} non presente nel DB";
-                RIS.outcome.description = "{UID} non presente nel DB";
+                RIS.outcome.message = $"{UID} non presente nel DB";
+                RIS.outcome.description = $"{UID} non presente nel DB";
                 return new OkObjectResult(RIS);
             }
             else if (result.IsSuccess == false && Newuser.IsSuccess == true) 
@@ -350,8 +351,8 @@ namespace MelveFen.Controllers
                 if (result_update.IsSuccess)
                 {
                     RIS.outcome.success = true;
-                    RIS.outcome.message = "{Uid} insert into black list";
-                    RIS.outcome.description = "{Uid} insert into black list";
+                    RIS.outcome.message = $"{Uid} insert into black list";
+                    RIS.outcome.description = $"{Uid} insert into black list";
                     return new OkObjectResult(RIS);
 
                 }

@@ -59,6 +59,7 @@ namespace MelveFen.Controllers
         {
             ulong intValue = Convert.ToUInt64(UID_TESSERA);
             string hexValue = intValue.ToString("X8");
+            hexValue = hexValue.PadLeft(hexValue.Length + hexValue.Length % 2, '0');
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             for (int i = hexValue.Length - 2; i >= 0; i = i - 2)
             {
@@ -66,7 +67,7 @@ namespace MelveFen.Controllers
                 sb.Append(byteValue);
             }
             string uidInt = sb.ToString();
-            uint val = Convert.ToUInt32(uidInt, 16);
+            ulong val = Convert.ToUInt64(uidInt, 16);
             return val.ToString("0000000000");
         }
 
@@ -166,8 +167,8 @@ namespace MelveFen.Controllers
             if (!responseFIND.IsSuccess)
             {
                 RIS.outcome.success = false;
-                RIS.outcome.message = "{UID} non presente nel DB";
-                RIS.outcome.description = "{UID} non presente nel DB";
+                RIS.outcome.message = $"{UID} non presente nel DB";
+                RIS.outcome.description = $"{UID} non presente nel DB";
                 return new OkObjectResult(RIS);
             }
             else if (!resultBalance.IsSuccess && responseFIND.IsSuccess)//crea nuovo wallet, assegna a utente
